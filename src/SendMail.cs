@@ -367,11 +367,11 @@ namespace VFPFunctions
 									multi.Epilogue = cAddedText;
 								}
 						
-								var fileNames = this.cAttachment.Split(new char[] {','});
+								var fileNames = this.cAttachment.Split(new char[] {',', ';'});
 								for (int i = 0; i < fileNames.Length; i++) {
 									var attachment = new MimePart("application", "pdf") {
-										Content = new MimeContent(File.OpenRead(fileNames[i]), ContentEncoding.Default),
-										FileName = Path.GetFileName(fileNames[i]),
+										Content = new MimeContent(File.OpenRead(fileNames[i].Trim()), ContentEncoding.Default),
+										FileName = Path.GetFileName(fileNames[i].Trim()),
 										ContentTransferEncoding = ContentEncoding.Base64
 									};
 									multi.Add(attachment);
@@ -737,7 +737,7 @@ namespace VFPFunctions
 			foreach (var emailAddress in emailCimek.Split(new char[] {',', ';'})) {
 				if (emailAddress.Contains("@") && emailAddress.Contains(".")) {
 					if (emailAddress.Trim().EndsWith(">")) {
-						string emailName = emailAddress.Trim().Substring(0, (emailAddress.IndexOf('<')>0 ? emailAddress.IndexOf('<')-1 : 0)).Trim();
+						string emailName = emailAddress.Substring(0, (emailAddress.IndexOf('<')>0 ? emailAddress.IndexOf('<') : 0)).Trim();
 						string emailValue = emailAddress.Substring(emailAddress.IndexOf('<')+1, emailAddress.IndexOf('>')-emailAddress.IndexOf('<')-1).Trim();
 						mailboxAddressList.Add(new MailboxAddress(emailName, emailValue));
 					} else {
