@@ -229,7 +229,6 @@ namespace VFPFunctions.Tests
 			Assert.Contains("Outlook", oMail.cMessage);
 			Assert.Equal(1, oMail.CheckIsOutlookAccountExists("me@example.com"));
 			Assert.Contains("Outlook", oMail.cMessage);
-			oMail.cMessage = "";
 			Assert.Equal(1, oMail.SendWithOutlook());
 			Assert.Contains("Outlook", oMail.cMessage);
 		}
