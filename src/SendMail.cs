@@ -267,7 +267,12 @@ namespace VFPFunctions
 						if (this.oBody == null) {
 							message = new MimeKit.MimeMessage();
 						} else {
-							message = (MimeKit.MimeMessage) this.oBody;
+							// másolatot küldünk, hogy a betöltött levél a következő küldésre is megmaradjon
+							using (var copy = new MemoryStream()) {
+								((MimeKit.MimeMessage) this.oBody).WriteTo(copy);
+								copy.Position = 0;
+								message = MimeKit.MimeMessage.Load(copy);
+							}
 							message.Headers.Clear();
 						}
 					} catch(Exception ex) {
@@ -377,6 +382,7 @@ namespace VFPFunctions
 									multi.Add(attachment);
 								}
 							} catch(Exception ex) {
+								message.Dispose();
 								smtpClient.Disconnect(true);
 								cMessage = "Hibás levéltörzs vagy melléklet korrekció: " + ex.Message;
 								return 1;

@@ -198,6 +198,12 @@ namespace VFPFunctions.Tests
 				Assert.Equal(new[] { "elso.pdf", "masodik.pdf" }, oMixed.Skip(1).Select(o => ((MimePart) o).FileName));
 				Assert.True(oMixed.Skip(1).All(o => o.ContentType.IsMimeType("application", "pdf")));
 				Assert.Contains("Hozzáadott szöveg", oMixed.Epilogue);
+
+				// the loaded message goes again, e.g. to the next recipient, with the same two PDF parts
+				oMail.cTo = "next@example.com";
+				Assert.Equal(0, oMail.Send());
+				var oAgain = Assert.IsType<Multipart>(oServer.Take().Body);
+				Assert.Equal(3, oAgain.Count);
 			}
 			Assert.Contains("ilyen.eml", new SendMail().LoadBody("/nincs/ilyen.eml"));
 		}
