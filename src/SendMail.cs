@@ -466,11 +466,11 @@ namespace VFPFunctions
     			return accountNames;
             }
             catch (COMException ex) {
-            	cMessage = $"Outlook-al kapcsolatos COM hiba: " + ex.Message;
+            	cMessage = "Outlook-al kapcsolatos COM hiba: " + ex.Message;
 				return accountNames;
             }
             catch (Exception ex) {
-            	cMessage = $"Outlook fiók ellenőrzésben hiba: " + ex.Message;
+            	cMessage = "Outlook fiók ellenőrzésben hiba: " + ex.Message;
 				return accountNames;
             }
 		}
@@ -521,11 +521,11 @@ namespace VFPFunctions
                 
                 return 0;
 			} catch (COMException ex) {
-            	cMessage = $"Outlook-al kapcsolatos COM hiba: " + ex.Message;
+            	cMessage = "Outlook-al kapcsolatos COM hiba: " + ex.Message;
 				return 1;
             }
             catch (Exception ex) {
-            	cMessage = $"Outlook fiók ellenőrzésben hiba: " + ex.Message;
+            	cMessage = "Outlook fiók ellenőrzésben hiba: " + ex.Message;
 				return 1;
             }
 		}
@@ -630,7 +630,7 @@ namespace VFPFunctions
                         }
 					} 
 				} catch(Exception ex) {
-					cMessage = $"Hiba a levéltörzsben: " + ex.Message;
+					cMessage = "Hiba a levéltörzsben: " + ex.Message;
 					return 1;
 				}
 				
@@ -656,7 +656,7 @@ namespace VFPFunctions
 					oMsg.CC = cCC;
 					oMsg.BCC = cBCC;
 				} catch(Exception ex) {
-					cMessage = $"Hibás címadatok: " + ex.Message;
+					cMessage = "Hibás címadatok: " + ex.Message;
 					return 1;
 				} 
 				 
@@ -667,7 +667,7 @@ namespace VFPFunctions
 						}
 					}
 				} catch(Exception ex) {
-					cMessage = $"Melléklet hiba: " + ex.Message;
+					cMessage = "Melléklet hiba: " + ex.Message;
 					return 1;
 				}
 				 
@@ -680,7 +680,7 @@ namespace VFPFunctions
 				if (ex.Message.Contains("CO_E_SERVER_EXEC_FAILURE")) {
 					cMessage = "Az elindított Outlook más jogosultsági szinttel van futtatva, mint a program!";
 				} else {
-					cMessage = $"Outlook-nak átadáskor hiba: " + ex.Message;
+					cMessage = "Outlook-nak átadáskor hiba: " + ex.Message;
 				}
 				successfullySent = false;
 			}
@@ -726,7 +726,7 @@ namespace VFPFunctions
 				}
 
 			} catch (Exception ex) {
-				cConnectionInfo = $"Az Outlook indítása nem sikerült: " + ex.Message;
+				cConnectionInfo = "Az Outlook indítása nem sikerült: " + ex.Message;
 				return 1;
 			}
 
