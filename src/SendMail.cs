@@ -591,8 +591,7 @@ namespace VFPFunctions
 					} else {
                         
                         // MimeKit MimeMessage-ből adatok kinyerése
-                        MimeKit.MimeMessage mimeMessage = null;
-                        mimeMessage = (MimeKit.MimeMessage) this.oBody;
+                        var mimeMessage = (MimeKit.MimeMessage) this.oBody;
 
                         // Levéltörzs beállítása
                         if (!string.IsNullOrEmpty(mimeMessage.HtmlBody))
@@ -641,7 +640,7 @@ namespace VFPFunctions
 					addrTos.Add(cTo);
 					addrTos.ResolveAll();
 					if (addrTos.Count == 0) {
-						cMessage = "Nincs megadva érvényes címzett: '" + (cTo).Trim() + "'";
+						cMessage = "Nincs megadva érvényes címzett: '" + cTo.Trim() + "'";
 						return 1;
 					}
 					
