@@ -13,7 +13,6 @@ using MimeKit.Utils;
 using MailKit;
 using MailKit.Net.Smtp;
 using MailKit.Security;
-using SaslMechanismOAuth2 = MailKit.Security.SaslMechanismOAuth2;
 using Exception = System.Exception;
 
 namespace VFPFunctions
